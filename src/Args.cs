@@ -38,7 +38,7 @@ namespace DrareVan {
                 }
             }
             if (string.IsNullOrEmpty(r.Ui) || !File.Exists(Path.Combine(r.Ui, "index.html"))) return null;
-            if (string.IsNullOrEmpty(r.Dir) || string.IsNullOrEmpty(r.Key)) return null;
+            if (string.IsNullOrEmpty(r.Dir) || (!r.Uninstall && string.IsNullOrEmpty(r.Key))) return null;
             // The helper the pass will run has to be our own signed build.
             string full;
             try { string named = r.Uninstall ? r.Un : r.Setup; full = Path.GetFullPath(named ?? ""); } catch { return null; }
