@@ -17,7 +17,7 @@ namespace DrareVan {
             // Unhandled exceptions reach the domain handler, which ends the
             // process with the form's exit code.
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.ThrowException);
-            AppDomain.CurrentDomain.UnhandledException += delegate { SetupForm.PendingBack(); Environment.Exit(form == null ? 3 : form.EndCode); };
+            AppDomain.CurrentDomain.UnhandledException += delegate { SetupForm.PendingBack(); Environment.Exit(form == null ? 3 : form.ExitCode); };
 
             // Clear every WEBVIEW2_ variable before the window exists, so
             // nothing from the environment steers the embedded runtime.
