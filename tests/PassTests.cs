@@ -12,6 +12,7 @@ namespace DrareVan.Tests {
     public sealed class PassTests : IDisposable {
         static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         static readonly string Helper = Path.Combine(Bin, "Helper.exe");
+        static readonly string Ui = Path.Combine(Bin, "../ui");
         readonly string tmp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         string D { get { return Path.Combine(tmp, "D"); } }
 
@@ -28,7 +29,7 @@ namespace DrareVan.Tests {
         }
         // The install pass, with option `name` given `value`, or left out when that is null.
         string[] Install(string name = null, string value = null) {
-            var all = new[] { "--ui", Path.Combine(Bin, "../ui"), "--setup", Helper, "--un", Helper, "--dir", D, "--key", "K-1", "--size", "42", "--version", "2.5" };
+            var all = new[] { "--ui", Ui, "--setup", Helper, "--un", Helper, "--dir", D, "--key", "K-1", "--size", "42", "--version", "2.5" };
             var r = new List<string> { "--mode", "install" };
             for (int i = 0; i < all.Length; i += 2) {
                 if (all[i] != name) r.AddRange(new[] { all[i], all[i + 1] });
@@ -46,7 +47,7 @@ namespace DrareVan.Tests {
         [Fact]
         public void UninstallRunsTheUninstallHelperWithoutKey() {
             Directory.CreateDirectory(D);
-            Assert.Equal(0, Run("--mode", "uninstall", "--ui", Path.Combine(Bin, "../ui"), "--setup", "none", "--un", Helper, "--dir", D));
+            Assert.Equal(0, Run("--mode", "uninstall", "--ui", Ui, "--setup", "none", "--un", Helper, "--dir", D));
             Assert.False(Directory.Exists(D));
         }
 
@@ -57,7 +58,7 @@ namespace DrareVan.Tests {
             Assert.Equal(3, Run(Install("--key")));
             Assert.Equal(3, Run(Install("--setup", Path.ChangeExtension(Helper, ".pdb"))));
             Assert.Equal(3, Run(Install("--setup", Path.Combine(tmp, "none.exe"))));
-            Assert.Equal(3, Run("--mode", "uninstall", "--ui", Path.Combine(Bin, "../ui"), "--un", Helper, "--dir", D));
+            Assert.Equal(3, Run("--mode", "uninstall", "--ui", Ui, "--un", Helper, "--dir", D));
             Assert.False(Directory.Exists(D));
         }
 
