@@ -76,19 +76,19 @@ namespace DrareVan {
 
         [DllImport("kernel32.dll", CharSet=CharSet.Unicode)] static extern uint GetFinalPathNameByHandle(SafeFileHandle h, StringBuilder buf, uint size, uint flags);
 
-        const uint NoMatter = 0;
+        const uint NormalizedDosPath = 0;
 
         // The path the open handle resolves to, without the \\?\ prefix.
         static string FinalPath(FileStream s) {
             var buf = new StringBuilder(32768);
-            uint n = GetFinalPathNameByHandle(s.SafeFileHandle, buf, (uint)buf.Capacity, NoMatter);
+            uint n = GetFinalPathNameByHandle(s.SafeFileHandle, buf, (uint)buf.Capacity, NormalizedDosPath);
             if (n == 0 || n >= buf.Capacity) return null;
             var f = buf.ToString(0, (int)n);
             if (f.StartsWith(@"\\?\UNC\", StringComparison.Ordinal)) f = @"\\" + f.Substring(8);
             else if (f.StartsWith(@"\\?\", StringComparison.Ordinal)) f = f.Substring(4);
             return f.Length < 260 ? f : null;
         }
-        static bool Whole(string file, IntPtr handle) {
+        static bool Verified(string file, IntPtr handle) {
             // The object is handed over already open, so the call reads the
             // same bytes the held stream maps instead of opening the path.
             var fi = new FileRef { cb = (uint)Marshal.SizeOf(typeof(FileRef)), path = file, handle = handle };
@@ -118,7 +118,7 @@ namespace DrareVan {
             try {
                 s = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
                 var at = FinalPath(s);
-                if (at != null && at.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && (!Signed || (Self != null && Signer(at) == Self && Whole(at, s.SafeFileHandle.DangerousGetHandle())))) return new Held(s, at);
+                if (at != null && at.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && (!Signed || (Self != null && Signer(at) == Self && Verified(at, s.SafeFileHandle.DangerousGetHandle())))) return new Held(s, at);
             }
             catch { }
             if (s != null) s.Dispose();
@@ -129,7 +129,7 @@ namespace DrareVan {
         // The bytes of every file under `ui`, keyed by their path relative to
         // it. A signed build checks them against the digest recorded for this
         // build's UI; `null` is the one refusal.
-        const string VenDigest = "3114770800c54faaee1be697a6ef2392f8ce130a49e55ccd0ce6208e4d6177c4";
+        const string UiDigest = "3114770800c54faaee1be697a6ef2392f8ce130a49e55ccd0ce6208e4d6177c4";
         public static Dictionary<string, byte[]> Screens(string ui) {
             try {
                 var root = Path.GetFullPath(ui).TrimEnd('\\');
@@ -142,7 +142,7 @@ namespace DrareVan {
                             h.TransformBlock(n, 0, n.Length, null, 0); h.TransformBlock(e.Value, 0, e.Value.Length, null, 0);
                         }
                         h.TransformFinalBlock(new byte[0], 0, 0);
-                        if (BitConverter.ToString(h.Hash).Replace("-", "").ToLowerInvariant() != VenDigest) return null;
+                        if (BitConverter.ToString(h.Hash).Replace("-", "").ToLowerInvariant() != UiDigest) return null;
                     }
                 }
                 return new Dictionary<string, byte[]>(served, StringComparer.Ordinal);
